@@ -1,0 +1,11 @@
+using IxnoMex.ELog.DataModels;
+
+namespace IxnoMex.ELog.EventHandling.Events;
+
+public class DataReceivedEvent : IEvent
+{
+    /// <summary>
+    /// Carries the whole device response whose inbox held an rxid.
+    /// </summary>
+    public Response Response { get; init; }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Linq;
+using System.Threading;
+using IxnoMex.ELog.Config;
+
+namespace IxnoMex.ELog.Program;
+
+public static class Entry
+{
+    public static void Main(string[] args)
+    {
+        Globals.CommandLineArguments = args;
+
+        IStateManager stateManager = new StateManager();
+
+        // Runs as a Windows service only with "--service" on Windows; otherwise as a console app
+        // until Ctrl+C.
+        if (Environment.GetCommandLineArgs().Contains("--service") && ConfigManager.IsWindows)
+        {
+            try
+            {
+                System.ServiceProcess.ServiceBase.Run(new Service(stateManager));
+            }
+            catch (PlatformNotSupportedException)
+            {
+                Console.WriteLine("The --service flag is only supported on Windows");
+                Environment.Exit(exitCode: 1);
+            }
+        }
+        else
+        {
+            var mre = new ManualResetEvent(false);
+
+            stateManager.Start();
+
+            // The handler only releases the wait and lets Ctrl+C go on with its default handling.
+            Console.CancelKeyPress += (_, _) =>
+            {
+                mre.Set();
+            };
+
+            mre.WaitOne();
+
+            stateManager.Stop();
+        }
+    }
+}
