@@ -88,7 +88,7 @@ namespace IxnoMex.ELog.StateHandlers
 
                 return _jsonData != null;
 
-            }, "Exception while trying to fetch data", delay: 1000);
+            }, "Exception while trying to fetch data", waitForMs: 1000);
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace IxnoMex.ELog.StateHandlers
 
                 return true;
 
-            }, "Exception while trying to write to inbox", delay: 1000);
+            }, "Exception while trying to write to inbox", waitForMs: 1000);
         }
     }
 }

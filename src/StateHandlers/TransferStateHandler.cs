@@ -16,7 +16,7 @@ public class TransferStateHandler : StateHandlerBase, ITransferStateHandler
     public int CurrentChunkPart { get; protected set; }
     public string Filename { get; protected set; }
     
-    public TransferStateHandler(ConfigManager configManager, ILogger logger) : base(configManager, logger)
+    public TransferStateHandler(ConfigManager configManager, ILogger logger, EventHandling.EventManager eventManager) : base(configManager, logger, eventManager)
     { }
 
     public virtual void ChangeStatusToReceived()

@@ -1,0 +1,8 @@
+namespace IxnoMex.ELog.Program;
+
+public interface IStateManager
+{
+    void Start();
+
+    void Stop();
+}

@@ -1,0 +1,8 @@
+namespace IxnoMex.ELog.StateHandlers;
+
+public interface IPingStateHandler
+{
+    void WaitForFile();
+
+    void SendRequest();
+}

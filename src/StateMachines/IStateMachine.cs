@@ -1,0 +1,8 @@
+namespace IxnoMex.ELog.StateMachines;
+
+public interface IStateMachine
+{
+    void Start();
+
+    void Stop();
+}
