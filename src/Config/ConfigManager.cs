@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using IxnoMex.ELog.Program;
 using IxnoMex.ELog.StatusOutputTypes;
+using Serilog;
+using Serilog.Events;
 
 namespace IxnoMex.ELog.Config;
 
@@ -65,7 +72,7 @@ public class ConfigManager
     [ConfigEnv("ELOG_STATUSINTERVAL")]
     public int StatusInterval { get; set; } = 500;
 
-    [ConfigArg("x", nameof(StatusOutputType), "Output type of status file. Valid values: csv, json", "TYPE", acceptedValueType: typeof(string))]
+    [ConfigArg("x", nameof(StatusOutputType), "Output type of status file. Valid values: csv, json, stringjson", "TYPE", acceptedValueType: typeof(string))]
     [ConfigJson(nameof(StatusOutputType))]
     [ConfigEnv("ELOG_STATUS_OUTPUT_TYPE")]
     public IStatusOutput StatusOutputType { get; set; } = new StatusOutputCsv();
@@ -144,5 +151,211 @@ public class ConfigManager
     [ConfigEnv("ELOG_LOGLEVEL")]
     public string LogLevel { get; set; } = "Information";
 
+    [ConfigArg(null, nameof(JsonConfigFile), "JSON file with settings, keyed by the long option names", "FILE", acceptedValueType: typeof(string))]
     public string JsonConfigFile { get; set; }
+
+    /// <summary>
+    /// Reads the settings, lowest first: the defaults, the JSON file, the environment, the command
+    /// line; then sets up logging.
+    /// </summary>
+    public ConfigManager()
+    {
+        var properties = GetType().GetProperties();
+        var args = Globals.CommandLineArguments ?? Array.Empty<string>();
+
+        if (args.Contains("-h") || args.Contains("--help"))
+        {
+            PrintHelp(properties);
+            throw new GracefulAbortException();
+        }
+
+        var fromArgs = ReadArguments(properties, args);
+
+        // The JSON file is named on the command line, so its option is taken before the file is read.
+        foreach (var (property, value, source) in fromArgs.Where(a => a.Property.Name == nameof(JsonConfigFile)))
+        {
+            SetValue(property, value, source);
+        }
+
+        if (JsonConfigFile != null)
+        {
+            ReadJsonFile(properties);
+        }
+
+        foreach (var property in properties)
+        {
+            var env = property.GetCustomAttribute<ConfigEnvAttribute>();
+            var value = env == null ? null : Environment.GetEnvironmentVariable(env.Name);
+            if (!string.IsNullOrEmpty(value))
+            {
+                SetValue(property, value, "environment variable " + env.Name);
+            }
+        }
+
+        foreach (var (property, value, source) in fromArgs)
+        {
+            SetValue(property, value, source);
+        }
+
+        StatusAppend = StatusFileWriteMode switch
+        {
+            "append" => true,
+            "in-place" => false,
+            _ => throw new ConfigException($"Invalid value '{StatusFileWriteMode}' for {nameof(StatusFileWriteMode)}: use 'append' or 'in-place'")
+        };
+
+        ConfigureLogging();
+    }
+
+    private static List<(PropertyInfo Property, string Value, string Source)> ReadArguments(PropertyInfo[] properties, string[] args)
+    {
+        var result = new List<(PropertyInfo, string, string)>();
+        for (var i = 0; i < args.Length; i++)
+        {
+            var arg = args[i];
+            if (arg == "--service")
+            {
+                // Read by Entry.
+                continue;
+            }
+
+            var property = properties.FirstOrDefault(p => p.GetCustomAttribute<ConfigArgAttribute>() is { } a
+                && ((a.ShortName != null && arg == "-" + a.ShortName) || arg == "--" + a.LongName));
+            if (property == null)
+            {
+                throw new ConfigException($"Unknown option: {arg}");
+            }
+
+            var attribute = property.GetCustomAttribute<ConfigArgAttribute>();
+            var next = i + 1 < args.Length ? args[i + 1] : null;
+            var source = $"option {arg} ({property.Name})";
+
+            if ((attribute.AcceptedValueType ?? property.PropertyType) == typeof(bool))
+            {
+                // A flag: alone it means true; with an optional argument it may say true or false.
+                var explicitValue = attribute.OptionalArgument && (next == "true" || next == "false");
+                result.Add((property, explicitValue ? args[++i] : "true", source));
+            }
+            else if (next != null && !(next.Length > 1 && next[0] == '-' && !char.IsDigit(next[1])))
+            {
+                result.Add((property, args[++i], source));
+            }
+            else if (!attribute.OptionalArgument)
+            {
+                throw new ConfigException($"Missing value for {source}");
+            }
+        }
+
+        return result;
+    }
+
+    private void ReadJsonFile(PropertyInfo[] properties)
+    {
+        JsonElement root;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(JsonConfigFile));
+            root = document.RootElement.Clone();
+        }
+        catch (Exception ex)
+        {
+            throw new ConfigException($"Failed to read JSON config file '{JsonConfigFile}'", ex);
+        }
+
+        foreach (var property in properties)
+        {
+            var json = property.GetCustomAttribute<ConfigJsonAttribute>();
+            if (json != null && root.ValueKind == JsonValueKind.Object && root.TryGetProperty(json.Name, out var element))
+            {
+                var value = element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText();
+                SetValue(property, value, $"JSON key {json.Name} in '{JsonConfigFile}'");
+            }
+        }
+    }
+
+    private void SetValue(PropertyInfo property, string value, string source)
+    {
+        if (property.PropertyType == typeof(IStatusOutput))
+        {
+            property.SetValue(this, value.ToLowerInvariant() switch
+            {
+                "csv" => new StatusOutputCsv(),
+                "json" => new Json(),
+                "stringjson" => new StringJson(),
+                _ => throw new ConfigException($"Invalid value '{value}' for {source}: use csv, json or stringjson")
+            });
+            return;
+        }
+
+        var type = property.GetCustomAttribute<ConfigArgAttribute>()?.AcceptedValueType ?? property.PropertyType;
+        try
+        {
+            property.SetValue(this, Convert.ChangeType(value, type, CultureInfo.InvariantCulture));
+        }
+        catch (Exception ex) when (ex is FormatException or OverflowException or InvalidCastException)
+        {
+            throw new ConfigException($"Invalid value '{value}' for {source}", ex);
+        }
+    }
+
+    private static void PrintHelp(PropertyInfo[] properties)
+    {
+        Console.WriteLine("Usage: ELog [options]");
+        Console.WriteLine();
+        foreach (var property in properties)
+        {
+            var arg = property.GetCustomAttribute<ConfigArgAttribute>();
+            if (arg == null)
+            {
+                continue;
+            }
+
+            var names = (arg.ShortName != null ? "-" + arg.ShortName + ", " : "    ") + "--" + arg.LongName;
+            if ((arg.AcceptedValueType ?? property.PropertyType) != typeof(bool))
+            {
+                var argumentName = arg.ArgumentName ?? "VALUE";
+                names += arg.OptionalArgument ? $" [{argumentName}]" : " " + argumentName;
+            }
+
+            var env = property.GetCustomAttribute<ConfigEnvAttribute>();
+            Console.WriteLine($"  {names,-34} {arg.HelpText}" + (env != null ? $" (env: {env.Name})" : ""));
+        }
+
+        Console.WriteLine($"  {"    --service",-34} Run as a Windows service (Windows only)");
+        Console.WriteLine($"  {"-h, --help",-34} Show this help");
+    }
+
+    private void ConfigureLogging()
+    {
+        if (!Enum.TryParse<LogEventLevel>(LogLevel, ignoreCase: true, out var level) || !Enum.IsDefined(level))
+        {
+            throw new ConfigException($"Invalid value '{LogLevel}' for {nameof(LogLevel)}: use Verbose, Debug, Information, Warning, Error or Fatal");
+        }
+
+        const string template = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] [{Context}] {Message:lj}{NewLine}{Exception}";
+        var configuration = new LoggerConfiguration().MinimumLevel.Is(level);
+
+        if (LogToConsole)
+        {
+            configuration.WriteTo.Console(outputTemplate: template);
+        }
+
+        if (!string.IsNullOrEmpty(LogDirectory))
+        {
+            // Each age period gets its own file, named by the period's start; the file sink also
+            // rolls a file over when it passes the size threshold.
+            var started = DateTime.Now;
+            var maxAge = TimeSpan.FromMinutes(Math.Max(1, LogFileMaxAge));
+            configuration.WriteTo.Map(
+                e => started + maxAge * Math.Floor((e.Timestamp.LocalDateTime - started) / maxAge),
+                (period, sink) => sink.File(Path.Join(LogDirectory, $"elog-{period:yyyyMMdd-HHmmss}.log"),
+                    outputTemplate: template,
+                    fileSizeLimitBytes: LogFileSizeThreshold * 1024L * 1024L,
+                    rollOnFileSizeLimit: true),
+                sinkMapCountLimit: 1);
+        }
+
+        Log.CloseAndFlush();
+        Log.Logger = configuration.CreateLogger();
+    }
 }
