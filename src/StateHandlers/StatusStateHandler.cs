@@ -79,12 +79,12 @@ public class StatusStateHandler : StateHandlerBase, IStatusStateHandler
     {
         if (_configManager.StatusAppend)
         {
-            // In append mode the entry count is the line count before this write, so it lags the
-            // file by one line.
-            _numEntries = 0;
+            // In append mode the entry count is the line count before this write plus the line
+            // this write adds.
+            _numEntries = 1;
             if (File.Exists(_statusFile))
             {
-                _numEntries = File.ReadLines(_statusFile).Count();
+                _numEntries = File.ReadLines(_statusFile).Count() + 1;
             }
 
             string line = _outputType.ToString(_jsonData.status);

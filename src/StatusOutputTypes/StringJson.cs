@@ -1,5 +1,6 @@
 using IxnoMex.ELog.DataModels;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -38,25 +39,24 @@ namespace IxnoMex.ELog.StatusOutputTypes
 
                 double? lat = null, lon = null, speed = null, course = null;
 
-                // The dot is replaced by a comma before parsing with the current culture, so
-                // "59.1234" parses as 59.1234 only where the comma is the decimal separator. A
-                // value that fails to parse becomes null rather than an error.
-                if (double.TryParse(gps.GetProperty("lat").GetString()?.Replace(".", ","), out var numLat))
+                // Numbers are written with a dot separator, so they are parsed with the invariant
+                // culture. A value that fails to parse becomes null rather than an error.
+                if (double.TryParse(gps.GetProperty("lat").GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var numLat))
                 {
                     lat = numLat;
                 }
 
-                if (double.TryParse(gps.GetProperty("lon").GetString()?.Replace(".", ","), out var numLon))
+                if (double.TryParse(gps.GetProperty("lon").GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var numLon))
                 {
                     lon = numLon;
                 }
 
-                if (double.TryParse(el.GetProperty("speed").GetString()?.Replace(".", ","), out var numSpeed))
+                if (double.TryParse(el.GetProperty("speed").GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var numSpeed))
                 {
                     speed = numSpeed;
                 }
 
-                if (double.TryParse(el.GetProperty("course").GetString()?.Replace(".", ","), out var numCourse))
+                if (double.TryParse(el.GetProperty("course").GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var numCourse))
                 {
                     course = numCourse;
                 }
