@@ -44,10 +44,6 @@ namespace IxnoMex.ELog.StateMachines
             {
                 // Check if files needs sync
                 State("Sync", (h) => h.Sync());
-                // The chunk offset is read once. It is not reset inside the loop, so every later
-                // file also starts its transfer at this chunk part.
-                var chunkPart = _outboxStateHandler.Resume ? _outboxStateHandler.CurrentChunkPart : 0;
-
                 // When resuming, the file the handler already holds is transferred first, with no
                 // wait for a new file.
                 if (!_outboxStateHandler.Resume)
@@ -62,7 +58,8 @@ namespace IxnoMex.ELog.StateMachines
                 while (!Program.Globals.Terminating)
                 {
                     // Start transfer file - Here we jump back if we want to send the remaining chunks of the file
-                    State("TransferFile", (h) => h.TransferFile(h.Filename, chunkPart));
+                    // CurrentChunkPart is the resumed chunk after Sync and 0 (chunk 1) once a transfer ended.
+                    State("TransferFile", (h) => h.TransferFile(h.Filename, h.CurrentChunkPart));
 
                     // Change file status to sent
                     State("ChangeStatusToSent", (h) => h.ChangeStatusToSent());

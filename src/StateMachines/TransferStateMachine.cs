@@ -49,7 +49,6 @@ public class TransferStateMachine : IStateMachine
 
             // On resume, Sync has set Filename and CurrentChunkPart, so the first pass continues
             // the interrupted file instead of waiting for a new one.
-            var chunkPart = _transferStateHandler.Resume ? _transferStateHandler.CurrentChunkPart : 0;
             if (!_transferStateHandler.Resume)
             {
                 State("WaitForFile", h => h.WaitForNewFile());
@@ -58,9 +57,9 @@ public class TransferStateMachine : IStateMachine
             // Terminating is checked only between full file cycles, not between states.
             while (!Program.Globals.Terminating)
             {
-                // chunkPart is never reset in the loop, so a resumed chunk number also applies to
-                // every later file.
-                State("TransferFile", h => h.TransferFile(h.Filename, chunkPart));
+                // TransferFile resets CurrentChunkPart to 0 (chunk 1), so only the resumed file
+                // starts at a later chunk.
+                State("TransferFile", h => h.TransferFile(h.Filename, h.CurrentChunkPart));
                 State("ChangeStatusToSent", h => h.ChangeStatusToSent());
                 State("WaitForSentAck", h => h.WaitForSentAck());
                 State("WaitForTransferCompletion", h => h.WaitForTransferCompletion());
