@@ -112,7 +112,7 @@ namespace IxnoMex.ELog.StateHandlers
                     // depends on.
                     if (_jsonData.inbox.count == null || _jsonData.inbox.count == 1)
                     {
-                        var timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+                        var timestamp = DateTime.Now.ToString(_configManager.MessageFormat ?? "yyyyMMddHHmmss");
                         path = Path.Join(_configManager.InboxDirectory, $"CLS{timestamp}_{_jsonData.inbox.rxid}.ack");
                     }
                     else
@@ -178,7 +178,7 @@ namespace IxnoMex.ELog.StateHandlers
                     return true;
                 }
 
-                var timestamppp = DateTime.Now.ToString("yyyyMMddHHmmss");
+                var timestamppp = DateTime.Now.ToString(_configManager.MessageFormat ?? "yyyyMMddHHmmss");
                 var tmpfile = Path.Join(_configManager.InboxDirectory, $"CLS{timestamppp}_{rxid}.tmp");
                 // Parts are written in sorted order, so part 1 comes first. FileMode.Append adds
                 // to a .tmp file left over from the same second.

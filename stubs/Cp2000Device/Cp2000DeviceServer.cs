@@ -58,15 +58,16 @@ public class Cp2000DeviceServer : IDisposable
 
     private void Listen()
     {
-        while (_listener.IsListening)
+        while (true)
         {
             HttpListenerContext context;
             try
             {
                 context = _listener.GetContext();
             }
-            catch (Exception) when (!_listener.IsListening)
+            catch (Exception)
             {
+                // Closed by Dispose.
                 return;
             }
 
@@ -84,6 +85,10 @@ public class Cp2000DeviceServer : IDisposable
                 }
 
                 Reply(context, status, body);
+            }
+            catch (HttpListenerException)
+            {
+                // The client went away.
             }
             catch (Exception ex)
             {
