@@ -172,10 +172,7 @@ public class ConfigManager
         var fromArgs = ReadArguments(properties, args);
 
         // The JSON file is named on the command line, so its option is taken before the file is read.
-        foreach (var (property, value, source) in fromArgs.Where(a => a.Property.Name == nameof(JsonConfigFile)))
-        {
-            SetValue(property, value, source);
-        }
+        JsonConfigFile = fromArgs.LastOrDefault(a => a.Property.Name == nameof(JsonConfigFile)).Value;
 
         if (JsonConfigFile != null)
         {
