@@ -29,13 +29,13 @@ public class ConfigManagerTests : IDisposable
     public void CommandLineBeatsEnvironmentBeatsJsonFile()
     {
         var json = Path.Join(_dir, "elog.json");
-        File.WriteAllText(json, """{"Endpoint":"10.1.1.1:80","ChunkSize":10,"StatusOutputType":"json","StatusFileWriteMode":"append"}""");
+        File.WriteAllText(json, """{"Endpoint":"127.0.0.1:8081","ChunkSize":10,"StatusOutputType":"json","StatusFileWriteMode":"append"}""");
         Environment.SetEnvironmentVariable("ELOG_CHUNKSIZE", "20");
         Environment.SetEnvironmentVariable("ELOG_STATUS_OUTPUT_TYPE", "stringjson");
 
         var config = Create("--JsonConfigFile", json, "-c", "30", "--StatusFileWriteMode", "in-place", "-k", "--service");
 
-        Assert.Equal("10.1.1.1:80", config.Endpoint);
+        Assert.Equal("127.0.0.1:8081", config.Endpoint);
         Assert.IsType<StringJson>(config.StatusOutputType);
         Assert.Equal(30, config.ChunkSize);
         Assert.False(config.StatusAppend);
