@@ -16,7 +16,6 @@ public class Cp2000DeviceServer : IDisposable
 
     private readonly string _folder;
     private readonly HttpListener _listener = new();
-    private readonly object _lock = new();
     private readonly Queue<JsonObject> _inbox = new();
     private readonly Dictionary<int, byte[]> _chunks = new();
     private string _txid;
@@ -77,10 +76,8 @@ public class Cp2000DeviceServer : IDisposable
                 var body = "";
                 if (context.Request.Url?.AbsolutePath == "/m2m.html")
                 {
-                    lock (_lock)
-                    {
-                        body = Answer(context.Request.Url.Query);
-                    }
+                    // One thread answers every request in turn, so the state needs no lock.
+                    body = Answer(context.Request.Url.Query);
                     status = HttpStatusCode.OK;
                 }
 

@@ -1,5 +1,4 @@
 using IxnoMex.ELog.EventHandling;
-using IxnoMex.ELog.Program;
 using IxnoMex.ELog.StateHandlers;
 using IxnoMex.ELog.StateMachines;
 using Serilog;
@@ -29,9 +28,7 @@ public class InboxJobTests : IDisposable
             status.FetchData();
             return Directory.GetFiles(_device.Inbox, "*.ack").Length == expected;
         });
-        Globals.Terminating = true;
-        inbox.Stop();
-        Thread.Sleep(300);
+        TestDevice.Stop(inbox);
         return Directory.GetFiles(_device.Inbox).Select(Path.GetFileName).Order().ToArray();
     }
 

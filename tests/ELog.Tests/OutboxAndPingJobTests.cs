@@ -1,6 +1,5 @@
 using System.Net.Http;
 using IxnoMex.ELog.EventHandling;
-using IxnoMex.ELog.Program;
 using IxnoMex.ELog.StateHandlers;
 using IxnoMex.ELog.StateMachines;
 using Serilog;
@@ -21,13 +20,6 @@ public class OutboxAndPingJobTests : IDisposable
         return machine;
     }
 
-    private void Stop(IStateMachine machine)
-    {
-        Globals.Terminating = true;
-        machine.Stop();
-        Thread.Sleep(300);
-    }
-
     private string Delivered(string txid) => Path.Join(_device.DeviceDir, "delivered", txid + ".msg");
 
     [Fact]
@@ -39,7 +31,7 @@ public class OutboxAndPingJobTests : IDisposable
 
         var machine = StartOutbox();
         TestDevice.WaitFor(() => File.Exists(Path.Join(_device.Outbox, "note0007.msg.received")));
-        Stop(machine);
+        TestDevice.Stop(machine);
 
         Assert.Equal(data, File.ReadAllBytes(Delivered("7")));
         Assert.False(File.Exists(Path.Join(_device.Outbox, "note0007.msg")));
@@ -59,7 +51,7 @@ public class OutboxAndPingJobTests : IDisposable
 
         var machine = StartOutbox();
         TestDevice.WaitFor(() => File.Exists(Path.Join(_device.Outbox, "b0002.msg.received")));
-        Stop(machine);
+        TestDevice.Stop(machine);
 
         Assert.Equal("XXXXbbbbcc", File.ReadAllText(Delivered("1")));
         Assert.Equal("dddd", File.ReadAllText(Delivered("2")));
@@ -76,6 +68,6 @@ public class OutboxAndPingJobTests : IDisposable
         var machine = new PingStateMachine(new PingStateHandler(config, Log.Logger, new EventManager()), Log.Logger);
         machine.Start();
         TestDevice.WaitFor(() => File.Exists(Path.Join(_device.Outbox, "one.test.received")) && File.Exists(Path.Join(_device.Outbox, "two.ping.received")));
-        Stop(machine);
+        TestDevice.Stop(machine);
     }
 }

@@ -50,6 +50,16 @@ public sealed class TestDevice : IDisposable
         Xunit.Assert.True(condition(), "condition not met in time");
     }
 
+    /// <summary>
+    /// Stops a state machine as StateManager does, and lets its thread end.
+    /// </summary>
+    public static void Stop(IxnoMex.ELog.StateMachines.IStateMachine machine)
+    {
+        Globals.Terminating = true;
+        machine.Stop();
+        Thread.Sleep(300);
+    }
+
     public void Dispose()
     {
         Device.Dispose();
