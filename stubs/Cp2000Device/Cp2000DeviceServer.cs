@@ -131,7 +131,7 @@ public class Cp2000DeviceServer : IDisposable
     private JsonObject ReadStatus()
     {
         var file = Path.Join(_folder, "status.json");
-        var status = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsObject() : new JsonObject { ["sig"] = 0 };
+        var status = File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsObject() : new JsonObject { ["gps"] = new JsonObject { ["lat"] = null, ["lon"] = null }, ["sig"] = 0, ["speed"] = null, ["course"] = null };
         status["ts"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
         return status;
     }
