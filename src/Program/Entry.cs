@@ -33,9 +33,11 @@ public static class Entry
 
             stateManager.Start();
 
-            // The handler only releases the wait and lets Ctrl+C go on with its default handling.
-            Console.CancelKeyPress += (_, _) =>
+            // The handler cancels Ctrl+C's default handling, which would end the process at once,
+            // and releases the wait so the state machines are stopped.
+            Console.CancelKeyPress += (_, e) =>
             {
+                e.Cancel = true;
                 mre.Set();
             };
 

@@ -15,12 +15,13 @@ public class Service : ServiceBase
     protected override void OnStart(string[] args)
     {
         Globals.CommandLineArguments = args;
-        // Start and Stop run on worker tasks so the service control callbacks return at once.
+        // Start runs on a worker task so the start callback returns at once; Stop runs before the
+        // stop callback returns, so the shutdown work is done before the process ends.
         Task.Run(_stateManager.Start);
     }
 
     protected override void OnStop()
     {
-        Task.Run(_stateManager.Stop);
+        _stateManager.Stop();
     }
 }

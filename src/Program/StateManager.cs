@@ -46,7 +46,7 @@ public class StateManager : IStateManager
         }
         catch (GracefulAbortException)
         {
-            // Both config failures exit with code 0 after optional output.
+            // Help and other graceful aborts exit with code 0; a config error exits with code 1.
             Environment.Exit(0);
         }
         catch (ConfigException configError)
@@ -54,7 +54,7 @@ public class StateManager : IStateManager
             Console.WriteLine("Error: " + configError.Message);
             if (configError.InnerException != null)
                 Console.WriteLine(configError.InnerException.Message);
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
     }
 

@@ -180,9 +180,10 @@ namespace IxnoMex.ELog.StateHandlers
 
                 var timestamppp = DateTime.Now.ToString(_configManager.MessageFormat ?? "yyyyMMddHHmmss");
                 var tmpfile = Path.Join(_configManager.InboxDirectory, $"CLS{timestamppp}_{rxid}.tmp");
-                // Parts are written in sorted order, so part 1 comes first. FileMode.Append adds
-                // to a .tmp file left over from the same second.
-                var temp = new FileStream(tmpfile, FileMode.Append);
+                // Parts are written in sorted order, so part 1 comes first. FileMode.Create replaces
+                // a .tmp file left over from a failed merge in the same second, and the using
+                // closes the file when a write fails.
+                using var temp = new FileStream(tmpfile, FileMode.Create);
                 foreach (var file in searchGroup)
                 {
                     try
@@ -194,6 +195,7 @@ namespace IxnoMex.ELog.StateHandlers
                     catch (Exception ex)
                     {
                         _logger.Error(ex, $"Failed to write to {tmpfile}");
+                        throw;
                     }
                 }
                 temp.Flush();
@@ -211,10 +213,11 @@ namespace IxnoMex.ELog.StateHandlers
                 catch (Exception ex)
                 {
                     _logger.Error(ex, $"Failed to rename {tmpfile}");
+                    throw;
                 }
 
-                // Parts are deleted even if a write or the rename failed, and the merged message
-                // is then lost from the parts.
+                // Parts are deleted only once the merged file has its .ack name; a failed write or
+                // rename throws above, and the whole merge is retried from the parts.
                 foreach (var file in searchGroup)
                 {
                     try

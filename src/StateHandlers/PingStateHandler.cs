@@ -46,11 +46,17 @@ public class PingStateHandler : StateHandlerBase, IPingStateHandler
             }
         }, "Failed to scan directory", _configManager.ScanInterval);
 
-        _logger.Debug("New file detected: " + _file.FullName);
+        // _file stays null when Terminating ended the wait before any test file was found.
+        _logger.Debug("New file detected: " + _file?.FullName);
     }
 
     public void SendRequest()
     {
+        if (_file == null)
+        {
+            return;
+        }
+
         _logger.Information("Sending test request to endpoint");
         RepeatUntilSuccess(delegate
         {

@@ -81,7 +81,7 @@ public abstract class StateHandlerBase
     {
         string urlString = "http://" + ip + "/m2m.html" + parameters;
         _logger.Debug("Sending HTTP request: " + urlString);
-        var client = new HttpClient();
+        using var client = new HttpClient();
 
         var getTask = client.GetAsync(urlString);
         // Both waits are capped at 10 seconds and throw, so callers in RepeatUntilSuccess retry
@@ -89,7 +89,7 @@ public abstract class StateHandlerBase
         if (!getTask.Wait(10000))
             throw new HttpRequestException("Task failed to complete in timely fashion");
 
-        var response = getTask.Result;
+        using var response = getTask.Result;
         _logger.Debug($"Got response status code: {response.StatusCode} ({(int)response.StatusCode})");
         if (response.StatusCode != HttpStatusCode.OK)
             throw new HttpRequestException($"Received unexpected status code: {(int)response.StatusCode} ({response.StatusCode})");

@@ -30,23 +30,27 @@ public class OutboxStateMachine : StateMachineBase
             // Pre-state handling
             handler.Sync();
 
-            // A resumed transfer sends the remaining chunks only and skips the rename and
-            // completion steps.
+            // A resumed transfer sends the remaining chunks only, then goes through the same
+            // rename and completion steps as any other file.
             if (handler.Resume)
             {
                 _logger.Information("Performing resume");
                 handler.TransferFile(handler.Filename, handler.CurrentChunkPart);
+                handler.ChangeStatusToSent();
+                handler.WaitForSentAck();
+                handler.WaitForTransferCompletion();
+                handler.ChangeStatusToReceived();
             }
 
             // State handling
             while (!Globals.Terminating)
             {
                 handler.WaitForNewFile();
-                handler.WaitForSentAck();
                 // Sending starts at chunk 1, since a partial transfer was handled by the resume
                 // step.
                 handler.TransferFile(handler.Filename, 1);
                 handler.ChangeStatusToSent();
+                handler.WaitForSentAck();
                 handler.WaitForTransferCompletion();
                 handler.ChangeStatusToReceived();
             }

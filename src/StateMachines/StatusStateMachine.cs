@@ -50,8 +50,8 @@ namespace IxnoMex.ELog.StateMachines
                 {
                     State("FetchData", (h) => h.FetchData());
                     State("ProcessTimeFiles", (h) => h.ProcessTimeFiles());
-                    // Rotation follows ProcessTimeFiles, so freshly processed data lands in the
-                    // current file before any rotation check.
+                    // Rotation reads the entry count that the previous pass's WriteStats left;
+                    // nothing writes the status file in between, so it is the file's own count.
                     State("RotateFile", (h) => h.RotateFile());
                     State("CleanupRotatedFiles", (h) => h.CleanupRotatedFiles());
                     State("WriteStats", (h) => h.WriteStats());

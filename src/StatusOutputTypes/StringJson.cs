@@ -20,7 +20,8 @@ namespace IxnoMex.ELog.StatusOutputTypes
         /// <returns>StatusEntry model</returns>
         public StatusEntry? ToModel(string str)
         {
-            return JsonSerializer.Deserialize<StatusEntry>(str);
+            // The numbers are written as strings, so they are read from strings too.
+            return JsonSerializer.Deserialize<StatusEntry>(str, new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowReadingFromString });
         }
 
         /// <summary>

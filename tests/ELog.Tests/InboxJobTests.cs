@@ -50,6 +50,26 @@ public class InboxJobTests : IDisposable
     }
 
     [Fact]
+    public void AMergedMessageThatCannotBeRenamedYetKeepsItsPartsAndArrivesLater()
+    {
+        var message = Enumerable.Range(0, 250).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(Path.Join(_device.DeviceDir, "incoming", "b.bin"), message);
+        // A folder in the way of the .ack name makes the rename fail until it is gone.
+        var blocker = Directory.CreateDirectory(Path.Join(_device.Inbox, "CLSfixed_1.ack")).FullName;
+        Task.Run(() =>
+        {
+            TestDevice.WaitFor(() => File.Exists(Path.Join(_device.Inbox, "CLSfixed_1.tmp")));
+            Thread.Sleep(500);
+            Directory.Delete(blocker);
+        });
+
+        var files = Receive(1, "-m", "'fixed'");
+
+        Assert.Equal(new[] { "CLSfixed_1.ack" }, files);
+        Assert.Equal(message, File.ReadAllBytes(Path.Join(_device.Inbox, files[0])));
+    }
+
+    [Fact]
     public void MessageFormatNamesInboxFiles()
     {
         var incoming = Path.Join(_device.DeviceDir, "incoming");

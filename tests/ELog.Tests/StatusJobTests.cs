@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using IxnoMex.ELog.EventHandling;
 using IxnoMex.ELog.Program;
 using IxnoMex.ELog.StateHandlers;
@@ -85,5 +86,25 @@ public class StatusJobTests : IDisposable
         TestDevice.WaitFor(() => File.Exists(statusFile) && File.ReadAllText(statusFile).Contains(",59.1234,"));
         stateManager.Stop();
         Thread.Sleep(500);
+    }
+
+    [Fact]
+    public void CtrlCStopsTheStateMachinesBeforeTheProgramEnds()
+    {
+        // perl puts Ctrl+C's signal back to its default, in case this run inherited it ignored.
+        var start = new ProcessStartInfo("perl") { RedirectStandardOutput = true };
+        foreach (var arg in new[] { "-e", "$SIG{INT} = 'DEFAULT'; exec @ARGV", Path.Join(AppContext.BaseDirectory, "ELog") }.Concat(_device.Args("--LogToConsole")))
+        {
+            start.ArgumentList.Add(arg);
+        }
+        using var program = Process.Start(start)!;
+        var output = program.StandardOutput.ReadToEndAsync();
+        TestDevice.WaitFor(() => File.Exists(Path.Join(_device.Status, "status.csv")));
+
+        Process.Start("kill", $"-INT {program.Id}")!.WaitForExit();
+
+        Assert.True(program.WaitForExit(10000));
+        Assert.Contains("Stopping application..", output.Result);
+        Assert.Equal(0, program.ExitCode);
     }
 }

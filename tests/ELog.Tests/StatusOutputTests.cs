@@ -27,4 +27,19 @@ public class StatusOutputTests
         Assert.Equal(180, back[1].course);
         Assert.Equal(csv.ToString(entries[1]), csv.ToString(back[1]));
     }
+
+    [Fact]
+    public void StringJsonReadsBackOneEntryItWrote()
+    {
+        var stringJson = new StringJson();
+        var entry = new StatusEntry { ts = "2026-12-13T10:00:00Z", gps = new GpsEntry { lat = 59.1234, lon = null }, sig = 3, speed = 12.25, course = 270 };
+
+        var back = stringJson.ToModel(stringJson.ToString(entry));
+
+        Assert.Equal(59.1234, back.gps.lat);
+        Assert.Null(back.gps.lon);
+        Assert.Equal(3, back.sig);
+        Assert.Equal(12.25, back.speed);
+        Assert.Equal(270, back.course);
+    }
 }
